@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using NLog.Config;
+using NLog.Targets;
+
+namespace FenleLio.Connector.SSO.Plugin.Logging
+{
+    abstract class LoggerConfig
+    {
+        public static void Configure()
+        {
+            var logDirectory = @"C:\ProgramData\FenleLio.Connector.SSO";
+
+            var fileTarget = new FileTarget("logfile")
+            {
+                FileName = Path.Combine(logDirectory, $"Plugin-{DateTime.Now:yyyyMMdd}.log"),
+                Layout = "${longdate} | ${level:uppercase=true} | ${callsite} | ${message} | ${exception:format=tostring}"
+            };
+
+            var config = new LoggingConfiguration();
+            config.AddTarget(fileTarget);
+            config.AddRuleForAllLevels(fileTarget, "Default");
+            // Replaces any existing NLog configuration.
+            NLog.LogManager.Configuration = config;
+        }
+    }
+}
