@@ -72,7 +72,7 @@ namespace FenleLio.Connector.SSO.Plugin
             Logger.Info("Service stopping...");
             // Stop and shutdown run the same cleanup: clear the mappings, then cancel the pipe
             // server. Keep the two in step.
-            _hostsManager.UpdateMapping(string.Empty, string.Empty, clear: true);
+            _hostsManager.UpdateMapping(string.Empty, string.Empty, removePrevious: true);
             _cancellationTokenSource?.Cancel();
             // The token source is readonly and disposed here, so reading its Token on a later
             // start in the same process throws ObjectDisposedException.
@@ -85,7 +85,7 @@ namespace FenleLio.Connector.SSO.Plugin
             Logger.Info("Windows is shutting down. Stopping service...");
             // Windows does not call OnStop at shutdown. CanShutdown = true is what routes it here
             // instead.
-            _hostsManager.UpdateMapping(string.Empty, string.Empty, clear: true);
+            _hostsManager.UpdateMapping(string.Empty, string.Empty, removePrevious: true);
             _cancellationTokenSource?.Cancel();
             _cancellationTokenSource?.Dispose();
             base.OnShutdown();

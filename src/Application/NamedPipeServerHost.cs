@@ -147,7 +147,7 @@ namespace FenleLio.Connector.SSO.Plugin.Application
 						.ConfigureAwait(continueOnCapturedContext: false);
 					// WaitForPipeDrain blocks until the client has read every written byte, so
 					// disposing the stream does not discard an unread response.
-					if (server.IsConnected)
+					if (server.IsConnected && Environment.OSVersion.Platform == PlatformID.Win32NT)
 					{
 						server.WaitForPipeDrain();
 					}
@@ -197,7 +197,7 @@ namespace FenleLio.Connector.SSO.Plugin.Application
 			return new NamedPipeServerStream("FenleLio.Connector.SSO.Plugin", PipeDirection.InOut, 1,
 				PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 4096, //in buffer size
 				4096, //out buffer size
-				pipeSecurity);
+				Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
 		}
 
 		private static PipeSecurity CreatePipeSecurity()
