@@ -11,7 +11,7 @@ namespace FenleLio.Connector.SSO.Plugin.Tests
     {
         // Under Mono a client that connects while the previous connection is being closed is reset
         // before its request is read; it tries again, as a Windows client waits for a busy pipe.
-        private static string Send(string request)
+        internal static string Send(string request)
         {
             for (int attempt = 1; ; attempt++)
             {

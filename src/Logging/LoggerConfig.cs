@@ -19,7 +19,7 @@ namespace FenleLio.Connector.SSO.Plugin.Logging
 
             var config = new LoggingConfiguration();
             config.AddTarget(fileTarget);
-            config.AddRuleForAllLevels(fileTarget, "Default");
+            config.AddRuleForAllLevels(fileTarget, "*");
             // Replaces any existing NLog configuration.
             NLog.LogManager.Configuration = config;
         }
