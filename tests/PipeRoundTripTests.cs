@@ -53,6 +53,16 @@ namespace FenleLio.Connector.SSO.Plugin.Tests
                 Assert.Equal("True", Send("10.0.0.7\tnew.example.com\ttrue\n"));
                 Assert.Equal(new[] { "127.0.0.1\tlocalhost", "", Constants.BeginMarker, "10.0.0.7\tnew.example.com", Constants.EndMarker },
                     HostsFile.Read());
+
+                // A client that leaves without reading its reply does not end the server.
+                using (var client = new NamedPipeClientStream(".", NamedPipeServerHost.PipeName, PipeDirection.InOut))
+                {
+                    client.Connect(5000);
+                    byte[] bytes = Encoding.UTF8.GetBytes("10.0.0.8\tgone.example.com\n");
+                    client.Write(bytes, 0, bytes.Length);
+                }
+                Thread.Sleep(1000); // until the server has tried to reply
+                Assert.Equal("True", Send("10.0.0.9\tnext.example.com\n"));
             }
             finally
             {

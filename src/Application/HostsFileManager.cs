@@ -131,9 +131,9 @@ namespace FenleLio.Connector.SSO.Plugin.Application
                             break;
                         }
 
-                        // Any line holding the name after a tab or space counts, whatever its
+                        // Any line holding the name as one of its names counts, whatever its
                         // address. Such a line is kept unchanged, and no new line is added.
-                        if (lines[i].Contains("\t" + fqdn) || lines[i].Contains(" " + fqdn))
+                        if (lines[i].Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Contains(fqdn))
                         {
                             mappingFoundAndUpdated = true;
                         }

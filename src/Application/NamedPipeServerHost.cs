@@ -158,6 +158,10 @@ namespace FenleLio.Connector.SSO.Plugin.Application
 						string.Format("Server host connection timed out after {0} seconds of worker idle time",
 							ClientIdleTimeout.TotalSeconds));
 				}
+				catch (Exception ex) when (!(ex is OperationCanceledException))
+				{
+					_logger.Error(ex, "Error while handling client connection.");
+				}
 			}
 		}
 

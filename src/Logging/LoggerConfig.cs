@@ -13,7 +13,7 @@ namespace FenleLio.Connector.SSO.Plugin.Logging
 
             var fileTarget = new FileTarget("logfile")
             {
-                FileName = Path.Combine(logDirectory, $"Plugin-{DateTime.Now:yyyyMMdd}.log"),
+                FileName = Path.Combine(logDirectory, "Plugin-${date:format=yyyyMMdd}.log"),
                 Layout = "${longdate} | ${level:uppercase=true} | ${callsite} | ${message} | ${exception:format=tostring}"
             };
 
