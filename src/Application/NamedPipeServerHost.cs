@@ -27,9 +27,8 @@ namespace FenleLio.Connector.SSO.Plugin.Application
 
 		public NamedPipeServerHost(PipeRequestProcessor processor)
 		{
-			PipeRequestProcessor pipeRequestProcessor = processor;
 			if (processor == null) throw new ArgumentNullException("processor");
-			_processor = pipeRequestProcessor;
+			_processor = processor;
 		}
 
 		public async Task RunAsync(CancellationToken cancellationToken)
@@ -51,9 +50,8 @@ namespace FenleLio.Connector.SSO.Plugin.Application
 						retryCount = 0;
 						retryDelay = RetryDelay;
 					}
-					catch (Exception ex)
+					catch (Exception exception)
 					{
-						Exception exception = ex;
 						retryCount++;
 						if (IsFatalPipeError(exception))
 						{
@@ -71,7 +69,7 @@ namespace FenleLio.Connector.SSO.Plugin.Application
 						}
 
 						_logger.Error(exception,
-							$"Error accepting client connection (attempt {retryCount}/{10}), retrying in {retryDelay.TotalSeconds:F0} seconds, ");
+							$"Error accepting client connection (attempt {retryCount}/10), retrying in {retryDelay.TotalSeconds:F0} seconds, ");
 						try
 						{
 							await Task.Delay(retryDelay, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
@@ -198,7 +196,7 @@ namespace FenleLio.Connector.SSO.Plugin.Application
 
 		private static NamedPipeServerStream CreateServerStream(PipeSecurity pipeSecurity)
 		{
-			return new NamedPipeServerStream("FenleLio.Connector.SSO.Plugin", PipeDirection.InOut, 1,
+			return new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1,
 				PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 4096, //in buffer size
 				4096, //out buffer size
 				Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
