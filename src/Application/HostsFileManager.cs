@@ -62,7 +62,7 @@ namespace FenleLio.Connector.SSO.Plugin.Application
             catch (Exception ex)
             {
                 // I/O and access errors end here, and the call returns false.
-                logger.Error(ex, $"failed to update host mapping");
+                logger.Error(ex, "failed to update host mapping");
             }
 
             return false;
@@ -121,7 +121,7 @@ namespace FenleLio.Connector.SSO.Plugin.Application
                 {
                     // Find the end marker after the begin marker
                     int endMarkerIndex = -1;
-                    bool mappingFoundAndUpdated = false;
+                    bool mappingFound = false;
 
                     for (int i = beginMarkerIndex + 1; i < lines.Count; i++)
                     {
@@ -135,12 +135,12 @@ namespace FenleLio.Connector.SSO.Plugin.Application
                         // address. Such a line is kept unchanged, and no new line is added.
                         if (lines[i].Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Contains(fqdn))
                         {
-                            mappingFoundAndUpdated = true;
+                            mappingFound = true;
                         }
                     }
 
                     // If we didn't find an existing mapping for this FQDN, add it
-                    if (!mappingFoundAndUpdated)
+                    if (!mappingFound)
                     {
                         // When found, the end index is at least begin + 1, so it is at least 1;
                         // otherwise it stays -1.
