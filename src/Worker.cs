@@ -45,25 +45,18 @@ namespace FenleLio.Connector.SSO.Plugin
         /// </summary>
         protected override async void OnStart(string[] args)
         {
+            Logger.Info("Service starting. Version " + Version + ".");
             try
             {
-                Logger.Info("Service starting. Version " + Version + ".");
-                try
-                {
-                    await _host.RunAsync(_cancellationTokenSource.Token);
-                }
-                catch (OperationCanceledException)
-                {
-                    Logger.Info("Service stopping due to cancellation request.");
-                }
-                catch (Exception ex)
-                {
-                    Logger.Error(ex, "Error while running the service.");
-                }
+                await _host.RunAsync(_cancellationTokenSource.Token);
             }
-            catch (Exception)
+            catch (OperationCanceledException)
             {
-                throw;
+                Logger.Info("Service stopping due to cancellation request.");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error(ex, "Error while running the service.");
             }
         }
 
